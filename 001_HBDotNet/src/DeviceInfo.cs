@@ -54,6 +54,7 @@ namespace HBDotNet
         ttError = 0,
         ttWarning = 1,
         ttDebug = 2,
+        TT_INFO = ttDebug,
     }
 
     public enum eClientControlAction
@@ -114,6 +115,8 @@ namespace HBDotNet
         ioOutputOnly = 2,
         ioInputAndOutput = 3,
         ioLastIO = 4,
+        ReadWrite = ioInputAndOutput,
+        ReadOnly = ioInputOnly,
     }
 
     public enum ePropertyType
@@ -130,6 +133,8 @@ namespace HBDotNet
         ptFileName = 9,
         ptPathAndFileName = 10,
         ptLastPropertyType = 11,
+        TextBox = ptAlpha,
+        Number = ptNumeric,
     }
 
     /// <summary>
