@@ -9,12 +9,16 @@ namespace Tests
         [Fact]
         public void ModuleInitFindsWeather()
         {
-            Assert.True(HBModule.HBDeviceModuleInit(IntPtr.Zero, "1", typeof(HBModule).Assembly.Location));
+            Assert.NotNull(Plugins.Host);
             DeviceInfo info;
-            Assert.True(HBModule.HBGetDeviceInfo(0, out info));
+            int number = 0;
+            while (HBModule.HBGetDeviceInfo(number, out info) && info.m_szDeviceName != "Weather")
+            {
+                number++;
+            }
             Assert.Equal("Weather", info.m_szDeviceName);
+            Assert.Equal(eDeviceType.dtSoftware, info.m_eDeviceType);
             Assert.Equal(eDeviceFlags.dfHelpNOTSupported, info.m_dfFlags);
-            Assert.False(HBModule.HBGetDeviceInfo(1, out info));
         }
     }
 }
