@@ -66,9 +66,11 @@ namespace Weather
         protected override bool OnPropertyChangeRequest(HBProperty hbProperty, string newValue)
         {
             // A location or unit change triggers a fetch immediately instead of waiting for the
-            // next tick. The fetch runs before the base handler is called.
+            // next tick. HBDeviceBase.Run stores the requested value only after this handler
+            // returns, so it is set here first for the fetch to use.
             if (hbProperty.Name == "Location Name" || hbProperty.Name == "Unit")
             {
+                hbProperty.CurrentValue = newValue;
                 UpdateWeather();
             }
             return base.OnPropertyChangeRequest(hbProperty, newValue);
@@ -200,6 +202,7 @@ namespace Weather
                 {
                     // The property is replaced with the name the service returned for the match.
                     UpdateProperty("Location Name", strLoc);
+                    LocationName = strLoc;
                     LocationId = GetValue(xDoc, "/search/loc/@id");
                 }
             }
