@@ -88,15 +88,15 @@ namespace Host
             HBModule.GetDevicePropertyHandleFromName = GetDevicePropertyHandleFromName;
             HBModule.GetDevicePropertyValueFromPropertyHandle = GetDevicePropertyValueFromPropertyHandle;
             HBModule.CreatePropertyValue = CreatePropertyValue;
-            HBModule.ChangeRequest = ChangeRequest;
+            HBModule.ChangeRequest = hPropertyValue => Change(_values, hPropertyValue, Queue);
             HBModule.ChangeRequestCompleted = ChangeRequestCompleted;
             HBModule.ChangeRequestFailed = hPropertyValue => PrintRequest(hPropertyValue, "failed");
             HBModule.ChangeRequestAbandoned = hPropertyValue => PrintRequest(hPropertyValue, "abandoned");
             HBModule.GetAndRemoveNextChangeRequestOnQueue2 = GetAndRemoveNextChangeRequestOnQueue2;
-            HBModule.AddNewPropertyValue = AddNewPropertyValue;
+            HBModule.AddNewPropertyValue = (hProperty, value) => Change(_properties, hProperty, property => property.Choices.Add(value));
             HBModule.TraceDeviceMessage = TraceDeviceMessage;
-            HBModule.AddArrayPropertyValue = AddArrayPropertyValue;
-            HBModule.ClearArrayPropertyValue = ClearArrayPropertyValue;
+            HBModule.AddArrayPropertyValue = (hPropertyValue, value) => Change(_values, hPropertyValue, propertyValue => propertyValue.Array.Add(value));
+            HBModule.ClearArrayPropertyValue = hPropertyValue => Change(_values, hPropertyValue, propertyValue => propertyValue.Array.Clear());
             HBModule.GetArrayPropertyValueAsStringAtIndex = GetArrayPropertyValueAsStringAtIndex;
             HBModule.GetTaskList = (StringBuilder list, ref uint size, string delimiter) => GetList(_tasks, list, ref size, delimiter);
             HBModule.IsTaskRunning = name => { lock (_store) return _runningTasks.Contains(name); };
@@ -214,8 +214,8 @@ namespace Host
         string Describe(Device device)
         {
             DeviceInfo info = device.Info;
-            return "Device " + device.Info.m_szDeviceName + ": " + info.m_szModuleWizardDescription + " (" + info.m_eDeviceType + ", " +
-                   info.m_dfFlags + ", wizard final text: " + info.m_szWizardFinalText + ")";
+            return "Device " + info.m_szDeviceName + ": " + info.m_eDeviceType + ", " + info.m_dfFlags + ", description: " +
+                   info.m_szModuleWizardDescription + ", wizard final text: " + info.m_szWizardFinalText;
         }
 
         IntPtr NewHandle()
@@ -248,6 +248,20 @@ namespace Host
             return found;
         }
 
+        // Changes what the handle stands for; false for an unknown handle.
+        bool Change<T>(Dictionary<IntPtr, T> handles, IntPtr handle, Action<T> change) where T : class
+        {
+            lock (_store)
+            {
+                T found = Find(handles, handle);
+                if (found != null)
+                {
+                    change(found);
+                }
+                return found != null;
+            }
+        }
+
         bool RegisterAndCreateDeviceProperty(IntPtr hDeviceModule, int nDeviceNumber, string szPropertyName, string szPropertyDescription,
                                              bool bDefault, string szInitialValue, eIOType ioType, bool bPersistent, bool bAllowSameValueChange,
                                              bool bTraceToDeviceLog, bool bDynamic, ePropertyType ptType, string szWizardText)
@@ -272,20 +286,6 @@ namespace Host
                     return false;
                 }
                 property.Choices.Add(szPropertyValue);
-                return true;
-            }
-        }
-
-        bool AddNewPropertyValue(IntPtr hProperty, string szNewValue)
-        {
-            lock (_store)
-            {
-                Property property = Find(_properties, hProperty);
-                if (property == null)
-                {
-                    return false;
-                }
-                property.Choices.Add(szNewValue);
                 return true;
             }
         }
@@ -323,18 +323,6 @@ namespace Host
             {
                 Property property = Find(_properties, hProperty);
                 return property == null ? IntPtr.Zero : NewValue(property, szNewValue).Handle;
-            }
-        }
-
-        void ChangeRequest(IntPtr hPropertyValue)
-        {
-            lock (_store)
-            {
-                PropertyValue propertyValue = Find(_values, hPropertyValue);
-                if (propertyValue != null)
-                {
-                    Queue(propertyValue);
-                }
             }
         }
 
@@ -401,34 +389,6 @@ namespace Host
                 device = DeviceByHandle(hDevice);
             }
             _print((device == null ? "" : device.Info.m_szDeviceName) + " trace " + trcType + ": " + szMessage);
-        }
-
-        bool AddArrayPropertyValue(IntPtr hPropertyValue, string szValue)
-        {
-            lock (_store)
-            {
-                PropertyValue propertyValue = Find(_values, hPropertyValue);
-                if (propertyValue == null)
-                {
-                    return false;
-                }
-                propertyValue.Array.Add(szValue);
-                return true;
-            }
-        }
-
-        bool ClearArrayPropertyValue(IntPtr hPropertyValue)
-        {
-            lock (_store)
-            {
-                PropertyValue propertyValue = Find(_values, hPropertyValue);
-                if (propertyValue == null)
-                {
-                    return false;
-                }
-                propertyValue.Array.Clear();
-                return true;
-            }
         }
 
         string GetArrayPropertyValueAsStringAtIndex(IntPtr hPropertyValue, int nIndex)
