@@ -8,8 +8,6 @@ namespace Tests
 {
     public class WeatherTests
     {
-        const string Icons = @"C:\Program Files\HouseBot\Config\Themes\weather\icons\93x93\";
-
         [Fact]
         public void WeatherRegistersItsProperties()
         {
@@ -67,6 +65,8 @@ namespace Tests
         [Fact]
         public void FetchPublishesTheMatchedLocationWithUnitsAndIcons()
         {
+            const string ImageLocation = "  Image Location = ";
+            string icons = Plugins.Run("props Weather").Single(l => l.StartsWith(ImageLocation)).Substring(ImageLocation.Length);
             Plugins.Set("Weather", "Unit", "Metric", 2);
             int from = Plugins.Set("Weather", "Location Name", "london", 2);
             Plugins.Host.Command("set Weather|Location Name|york");
@@ -75,8 +75,8 @@ namespace Tests
             Plugins.WaitFor("Weather: Current Visibility = 16.1 km", from);
             Plugins.WaitFor("Weather: Current Wind Gust = N/A", from);
             Plugins.WaitFor("Weather: Forcast 0 Night Humidity = ", from);
-            Plugins.WaitFor("Weather: Current Weather Icon = " + Icons + "34.png", from);
-            Plugins.WaitFor("Weather: Forcast 2 Day Icon = " + Icons + "05.png", from);
+            Plugins.WaitFor("Weather: Current Weather Icon = " + icons + "34.png", from);
+            Plugins.WaitFor("Weather: Forcast 2 Day Icon = " + icons + "05.png", from);
         }
 
         [Fact]
