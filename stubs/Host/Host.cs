@@ -44,7 +44,11 @@ namespace Host
             public List<string> Array = new List<string>();
         }
 
-        static readonly string[] DeviceCommands = { "props", "set", "enable", "disable", "help", "about", "button", "notify", "changed" };
+        // The commands that name a device, with the number of arguments each takes.
+        static readonly Dictionary<string, int> DeviceCommands = new Dictionary<string, int>
+        {
+            { "props", 1 }, { "set", 3 }, { "enable", 1 }, { "disable", 1 }, { "help", 1 }, { "about", 1 }, { "button", 2 }, { "notify", 3 }, { "changed", 4 }
+        };
 
         readonly object _store = new object();
         readonly Action<string> _print;
@@ -153,7 +157,7 @@ namespace Host
                 _devices.ForEach(d => _print(Describe(d)));
                 return;
             }
-            if (!DeviceCommands.Contains(command))
+            if (!DeviceCommands.ContainsKey(command))
             {
                 _print("Unknown command: " + command);
                 return;
@@ -162,6 +166,11 @@ namespace Host
             if (device == null)
             {
                 _print("Unknown device: " + (args.Length > 0 ? args[0] : ""));
+                return;
+            }
+            if (args.Length < DeviceCommands[command])
+            {
+                _print("Missing arguments: " + command + " takes " + DeviceCommands[command]);
                 return;
             }
             string name = device.Info.m_szDeviceName;
@@ -200,7 +209,13 @@ namespace Host
                     HBModule.HBAboutBox(name);
                     break;
                 case "button":
-                    HBModule.HBDeviceButtonPressNotification(device.Handle, int.Parse(args[1]));
+                    int id;
+                    if (!int.TryParse(args[1], out id))
+                    {
+                        _print("Not a button id: " + args[1]);
+                        return;
+                    }
+                    HBModule.HBDeviceButtonPressNotification(device.Handle, id);
                     break;
                 case "notify":
                     _print(name + " answered: " + HBModule.HBDeviceSubscriptionNotification(device.Handle, args[1], args[2], IntPtr.Zero));
