@@ -19,7 +19,8 @@ namespace Tests
             {
                 devices.Add(info);
             }
-            Assert.Equal(2, devices.Count);
+            Assert.Equal(3, devices.Count);
+            Assert.Single(devices, d => d.m_szDeviceName == "");
             DeviceInfo weather = devices.Single(d => d.m_szDeviceName == "Weather");
             Assert.Equal(eDeviceType.dtSoftware, weather.m_eDeviceType);
             Assert.Equal(eDeviceFlags.dfHelpNOTSupported, weather.m_dfFlags);
@@ -64,9 +65,15 @@ namespace Tests
         public void ChangeRequestIsCachedWhenAcceptedAndFailedWhenRefused()
         {
             HBProperty level = Plugins.Probe.Properties.GetPropertyByName("Level");
+            // A property the host has and the device's list doesn't.
+            HBModule.RegisterAndCreateDeviceProperty(HBModule.ModuleHandle, Plugins.Probe.DeviceNumber, "Spare", "Spare", false, "",
+                                                     eIOType.ioInputAndOutput, false, false, false, false, ePropertyType.ptAlpha, "");
+            int from = Plugins.Printed;
+            Plugins.Host.Command("set Probe|Spare|x");
+            Plugins.WaitFor("Probe: change of Spare to x failed", from);
             Plugins.Set("Probe", "Level", "5");
             Assert.Equal("5", level.CurrentValue);
-            int from = Plugins.Printed;
+            from = Plugins.Printed;
             Plugins.Host.Command("set Probe|Level|bad");
             Plugins.WaitFor("Probe: change of Level to bad failed", from);
             Assert.Equal("5", level.CurrentValue);
@@ -111,6 +118,7 @@ namespace Tests
         public void CurrentValueReadsTheHostOnceAndSettingItIsReportedCompleted()
         {
             HBProperty label = Plugins.Probe.Properties.GetPropertyByName("Label");
+            Assert.Equal("none", Plugins.Probe.LabelBeforeInit);
             HBModule.ChangeRequestCompleted(HBModule.CreatePropertyValue(label.Handle, "host"));
             Assert.Equal("host", label.CurrentValue);
             HBModule.ChangeRequestCompleted(HBModule.CreatePropertyValue(label.Handle, "later"));

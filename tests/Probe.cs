@@ -16,10 +16,19 @@ namespace Tests
         public int Enables, Disables, Shutdowns, Button;
         public bool HelpShown, AboutShown;
         public string Changed;
+        public string LabelBeforeInit;
 
         public Probe()
         {
             Instance = this;
+        }
+
+        // Reads a value before the host knows the device's handle.
+        public override bool OnRegisterProperties()
+        {
+            base.OnRegisterProperties();
+            LabelBeforeInit = Properties.GetPropertyByName("Label").CurrentValue;
+            return true;
         }
 
         public override bool OnEnable()
@@ -132,5 +141,17 @@ namespace Tests
                 }
             }
         }
+    }
+
+    // A device behind an abstract base with a public constructor, with no HBDevice attribute of its own.
+    public abstract class ProbeBase : HBDeviceBase
+    {
+        public ProbeBase()
+        {
+        }
+    }
+
+    public class BareProbe : ProbeBase
+    {
     }
 }

@@ -12,7 +12,7 @@ using DotNetROCSharp;
 namespace HBDotNet
 {
     // HBDevice Attribute that can be used on a device class to set certain output values in the HBDeviceModuleInit and HBGetDeviceInfo calls
-    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
+    [AttributeUsage(AttributeTargets.Class, Inherited = true)]
     public class HBDeviceAttribute: Attribute
     {
         protected string _name = String.Empty;
@@ -332,10 +332,9 @@ namespace HBDotNet
                 Assembly assembly = Assembly.LoadFile(fileName);
                 foreach (Type type in assembly.GetExportedTypes())
                 {
-                    // Only direct or indirect subclasses of HBDeviceBase are taken; abstract
-                    // subclasses would still match here but fail when their constructor is
-                    // invoked.
-                    if (type.IsSubclassOf(typeof(HBDeviceBase)))
+                    // Only direct or indirect subclasses of HBDeviceBase that can be constructed
+                    // are taken; abstract ones are passed over.
+                    if (type.IsSubclassOf(typeof(HBDeviceBase)) && !type.IsAbstract)
                     {
                         ConstructorInfo constructor =
                                 type.GetConstructor(Type.EmptyTypes);
@@ -553,8 +552,8 @@ namespace HBDotNet
 
         public HBDeviceBase()
         {
-            // Searches derived types first; because the attribute is declared with Inherited =
-            // false, only the concrete class's own attribute is found.
+            // Searches derived types first, so a class without its own attribute takes its nearest
+            // base's, at the least the empty one on HBDeviceBase.
             HBDeviceAttribute[] attribute = 
                             (HBDeviceAttribute[])GetType().GetCustomAttributes(typeof(HBDeviceAttribute), true);
             if (attribute.Length > 0)
@@ -835,11 +834,10 @@ namespace HBDotNet
                                             ref nConfigValueLen);
                         if (result)
                         {
-                            // GetPropertyByHandle may return null for a property not in
-                            // Properties; the device override then receives null and the value
-                            // update below would throw.
+                            // GetPropertyByHandle returns null for a property not in Properties;
+                            // such a request fails without reaching the device.
                             HBProperty property = Properties.GetPropertyByHandle(hProperty);
-                            result = OnPropertyChangeRequest(property, szPropertyValue.ToString());
+                            result = property != null && OnPropertyChangeRequest(property, szPropertyValue.ToString());
                             if (result)
                             {
                                 // The cached value is updated only after the device accepts the

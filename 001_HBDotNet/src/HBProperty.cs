@@ -254,14 +254,16 @@ namespace HBDotNet
                 if (_currentValueInitialized == false)
                 {
                     IntPtr hPropertyValue = IntPtr.Zero;
+                    string szPropertyValue;
                     string szConfigValue;
                     bool rc = HBModule.GetDevicePropertyValueFromPropertyHandle(
                         Handle,
                         out hPropertyValue,
-                        out _currentValue,
+                        out szPropertyValue,
                         out szConfigValue);
                     if (rc)
                     {
+                        _currentValue = szPropertyValue;
                         _currentValueInitialized = true;
                     }
                 }
