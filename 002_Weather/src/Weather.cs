@@ -8,6 +8,7 @@ using System.Net;
 using System.Xml;
 using System.IO;
 using System.Xml.XPath;
+using System.Runtime.CompilerServices;
 
 namespace Weather
 {
@@ -186,6 +187,8 @@ namespace Weather
             }
             UpdateWeather();
         }
+        // One fetch at a time: timer ticks and change requests come on different threads.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void UpdateWeather()
         {
             XmlDocument xDoc = new XmlDocument();
@@ -194,7 +197,7 @@ namespace Weather
             // unchanged location skips the extra request.
             if (!LocationName.Equals(GetProperty("Location Name")))
             {
-                xDoc.LoadXml(GetRssFeed(@"http://xoap.weather.com/search/search?where=" + GetProperty("Location Name")));
+                xDoc.LoadXml(GetRssFeed(@"http://xoap.weather.com/search/search?where=" + Uri.EscapeDataString(GetProperty("Location Name"))));
                 strLoc = GetValue(xDoc, "/search/loc");
                 // If the search finds nothing, LocationId keeps its previous value and the
                 // forecast request below uses it.
@@ -377,7 +380,7 @@ namespace Weather
             {
                 // If the path matches nothing, SelectSingleNode returns null and the dereference
                 // throws. The catch turns every miss or bad path into the fallback value.
-                return xDoc.SelectSingleNode(xpath).InnerXml;
+                return xDoc.SelectSingleNode(xpath).InnerText;
             }
             catch
             {
