@@ -391,11 +391,11 @@ namespace Weather
         /// Writes only when the text differs from the current value, so an unchanged reading is not
         /// set again.
         /// </summary>
-        private void UpdateProperty(string deviceName, string value)
+        private void UpdateProperty(string propertyName, string value)
         {
-            if (!GetProperty(deviceName).Equals(value))
+            if (!GetProperty(propertyName).Equals(value))
             {
-                SetProperty(deviceName, value);
+                SetProperty(propertyName, value);
             }
         }
         /// <summary>
