@@ -576,8 +576,7 @@ namespace HBDotNet
                 (HBPropertyAttribute[])GetType().GetCustomAttributes(typeof(HBPropertyAttribute), false);
             foreach (HBPropertyAttribute attr in attributes)
             {
-                HBProperty property = HBProperty.FromHBPropertyAttribute(attr);
-                _properties.Add(property);
+                _properties.Add(HBProperty.FromHBPropertyAttribute(attr));
             }
             return true;
         }

@@ -271,8 +271,7 @@ namespace HBDotNet
             }
             set
             {
-                IntPtr hProperty = Handle;
-                IntPtr hPropertyValue = HBModule.CreatePropertyValue(hProperty, value);
+                IntPtr hPropertyValue = HBModule.CreatePropertyValue(Handle, value);
                 HBModule.ChangeRequestCompleted(hPropertyValue);
                 _currentValue = value;
             }
@@ -335,11 +334,10 @@ namespace HBDotNet
 
         internal static HBProperty FromHBPropertyAttribute(HBPropertyAttribute attr)
         {
-            HBProperty property = new HBProperty(attr.Name,
+            return new HBProperty(attr.Name,
                                                 attr.Description, attr.IsDefault, attr.InitialValue, 
                                                 attr.IOType, attr.IsPersistent, attr.AllowSameValueChange,
                                                 attr.TraceToDeviceLog, attr.IsDynamic, attr.PropertyType, attr.WizardText);
-            return property;
         }
 
         internal void internalSetCurrentValue(string newValue)

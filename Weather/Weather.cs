@@ -350,8 +350,7 @@ namespace Weather
                 using (Stream stream = response.GetResponseStream())
                 {
                     // The response body is always decoded as UTF-8, whatever the server declares.
-                    Encoding encode = System.Text.Encoding.GetEncoding("utf-8");
-                    using (StreamReader responseReader = new StreamReader(stream, encode))
+                    using (StreamReader responseReader = new StreamReader(stream, Encoding.GetEncoding("utf-8")))
                     {
                         return (responseReader.ReadToEnd());
                     }
